@@ -409,6 +409,9 @@ namespace WelvaLix.Activities.DynamicSend
         public static T DeserializeSection<T>(string config) where T : class
         {
             var section = Activator.CreateInstance(typeof(T)) as T;
+            // Mono's sections read their context from a Configuration property (.NET Framework has none).
+            var configuration = typeof(T).GetProperty("Configuration", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            if (configuration != null) configuration.SetValue(section, ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None));
             ASCIIEncoding ascii = new ASCIIEncoding();
             // ASCIIEncoding replaces any non-ASCII character with '?' before parsing.
             byte[] bytes = ascii.GetBytes(config.TrimStart(new char[] { '\r', '\n', ' ' }));
