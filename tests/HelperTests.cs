@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
+using System.ServiceModel.Activities;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Configuration;
-using System.Text;
-using System.Threading.Tasks;
 using System.Xml.Linq;
 using WelvaLix.Activities.DynamicSend;
 using Xunit;
@@ -65,13 +62,39 @@ public class HelperTests
         Assert.Null(LibHelper.GetMessageVersion(""));
     }
 
-    [Fact]
-    public void LibHelperReadsXamlNamespacesAndFormatsCollections()
-    {
-        var nss = LibHelper.GetNamespaces("<Activity xmlns='http://schemas.microsoft.com/netfx/2009/xaml/activities' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml'/>");
-        Assert.Equal("http://schemas.microsoft.com/winfx/2006/xaml", nss["x"]);
-        Assert.Equal("http://schemas.microsoft.com/netfx/2009/xaml/activities", nss[""]);
+    const string Xaml = @"<x:Array Type='p:Receive' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' xmlns:p='http://schemas.microsoft.com/netfx/2009/xaml/servicemodel' xmlns:o='urn:orders'>
+  <p:Receive ServiceContractName='o:IOrders' />
+  <p:Receive ServiceContractName='o:IOther' />
+</x:Array>";
 
+    [Fact]
+    public void LibHelperReadsXamlNamespacesAndContractName()
+    {
+        // Mono's XAML schema context fails once WindowsBase is loaded, as the templates load it.
+        AppDomain domain = AppDomain.CreateDomain("xaml", null, AppDomain.CurrentDomain.SetupInformation);
+        try
+        {
+            domain.DoCallBack(ReadXaml);
+            Assert.Equal("urn:orders", domain.GetData("o"));
+            Assert.Equal("{urn:orders}IOrders", domain.GetData("contract"));
+        }
+        finally
+        {
+            AppDomain.Unload(domain);
+        }
+    }
+
+    static void ReadXaml()
+    {
+        // A host of workflow services has the assembly of Receive loaded.
+        GC.KeepAlive(typeof(Receive).Assembly);
+        AppDomain.CurrentDomain.SetData("o", LibHelper.GetNamespaces(Xaml)["o"]);
+        AppDomain.CurrentDomain.SetData("contract", LibHelper.GetContractName(Xaml).ToString());
+    }
+
+    [Fact]
+    public void LibHelperFormatsCollections()
+    {
         var dic = new Dictionary<string, int> { { "a", 1 }, { "b", 2 } };
         Assert.Equal("{[a, 1] [b, 2]}", LibHelper.ToString(dic));
         Assert.Equal("{{d, {[a, 1] [b, 2]}}}", LibHelper.ToString(new Dictionary<string, Dictionary<string, int>> { { "d", dic } }));
@@ -134,24 +157,10 @@ public class HelperTests
     [Fact]
     public void WsdlHelperReadsAnHttpMetadataEndpoint()
     {
-        var tcp = new TcpListener(IPAddress.Loopback, 0);
-        tcp.Start();
-        int port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-        tcp.Stop();
-        using (var listener = new HttpListener())
+        using (var service = new LoopbackService())
         {
-            listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/mex/", port));
-            listener.Start();
-            Task.Run(() =>
-            {
-                var context = listener.GetContext();
-                var response = "<s:Envelope xmlns:s='http://www.w3.org/2003/05/soap-envelope' xmlns:a='http://www.w3.org/2005/08/addressing'><s:Header><a:Action s:mustUnderstand='1'>http://schemas.xmlsoap.org/ws/2004/09/transfer/GetResponse</a:Action></s:Header><s:Body>" + Metadata + "</s:Body></s:Envelope>";
-                byte[] bytes = Encoding.UTF8.GetBytes(response);
-                context.Response.ContentType = "application/soap+xml; charset=utf-8";
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
-            });
-            AssertOrdersEndpoint(WsdlHelper.GetWsdlMetadata(string.Format("http://127.0.0.1:{0}/mex/", port)));
+            service.Answer("<s:Envelope xmlns:s='http://www.w3.org/2003/05/soap-envelope' xmlns:a='http://www.w3.org/2005/08/addressing'><s:Header><a:Action s:mustUnderstand='1'>http://schemas.xmlsoap.org/ws/2004/09/transfer/GetResponse</a:Action></s:Header><s:Body>" + Metadata + "</s:Body></s:Envelope>");
+            AssertOrdersEndpoint(WsdlHelper.GetWsdlMetadata(service.Url));
         }
     }
 
