@@ -1,8 +1,10 @@
 // Stand-in for System.ServiceModel.Activities, WF4's messaging activities, which Mono lacks. Send
 // sends one one-way message with its Action and an empty body over Endpoint.Binding to
 // Endpoint.AddressUri, through a WCF channel, after calling each ISendMessageCallback execution
-// property in scope. Receive is only the XAML type that carries a ServiceContractName.
+// property in scope; to a net.msmq address it goes to the MSMQ replacement. Receive is only the
+// XAML type that carries a ServiceContractName.
 using System.Activities;
+using System.Linq;
 using System.ServiceModel.Channels;
 using System.Windows.Markup;
 using System.Xml.Linq;
@@ -53,9 +55,33 @@ namespace System.ServiceModel.Activities
                     if (callback != null)
                         callback.OnSendMessage(OperationContext.Current);
                 }
-                channel.ProcessMessage(Message.CreateMessage(this.Endpoint.Binding.MessageVersion, this.Action));
+                Message message = Message.CreateMessage(this.Endpoint.Binding.MessageVersion, this.Action);
+                if (this.Endpoint.AddressUri.Scheme == "net.msmq")
+                {
+                    this.Enqueue(message);
+                }
+                else
+                {
+                    channel.ProcessMessage(message);
+                    factory.Close();
+                }
             }
-            factory.Close();
+        }
+
+        // Mono's MSMQ channel can't send nor close: the envelope text goes to the MSMQ replacement,
+        // net.msmq://host/private/name being the queue host\private$\name.
+        void Enqueue(Message message)
+        {
+            string path = this.Endpoint.AddressUri.Host + "\\private$\\" + Uri.UnescapeDataString(this.Endpoint.AddressUri.Segments.Last());
+            if (!System.Messaging.MessageQueue.Exists(path))
+                throw new EndpointNotFoundException(string.Format("The queue '{0}' does not exist", path));
+
+            var queue = new System.Messaging.MessageQueue(path);
+            if (queue.Transactional != ((NetMsmqBinding)this.Endpoint.Binding).ExactlyOnce)
+                throw new InvalidOperationException(string.Format("The binding's ExactlyOnce must match the queue '{0}', whose Transactional is {1}", path, queue.Transactional));
+
+            message.Headers.CopyHeadersFrom(OperationContext.Current.OutgoingMessageHeaders);
+            queue.Send(message.ToString());
         }
     }
 
