@@ -13,11 +13,6 @@ public class ActivityTests
 {
     const string Headers = "<headers xmlns:h='urn:h'><h:Tenant level='1'>acme</h:Tenant><h:Trace><id>7</id></h:Trace></headers>";
 
-    static XElement Envelope(string body)
-    {
-        return XElement.Parse(body);
-    }
-
     static void AssertHeaders(XElement envelope)
     {
         XElement header = envelope.Element(envelope.Name.Namespace + "Header");
@@ -43,7 +38,7 @@ public class ActivityTests
             scope.Binding = new InArgument<object>(context => "<basicHttpBinding><binding maxReceivedMessageSize='12345'/></basicHttpBinding>");
             scope.Headers = new InArgument<object>(context => Headers);
 
-            XElement envelope = Envelope(Run(scope, service));
+            XElement envelope = XElement.Parse(Run(scope, service));
 
             Assert.Equal("{http://schemas.xmlsoap.org/soap/envelope/}Envelope", envelope.Name.ToString());
             AssertHeaders(envelope);
@@ -62,7 +57,7 @@ public class ActivityTests
             Assert.Equal(MessageVersion.Soap12WSAddressing10, LibHelper.GetMessageVersion(Run(scope, service)));
 
             scope.Binding = new InArgument<object>(context => new CustomBinding(new TextMessageEncodingBindingElement(MessageVersion.Soap12, Encoding.UTF8), new HttpTransportBindingElement()));
-            Assert.Equal("{http://www.w3.org/2003/05/soap-envelope}Envelope", Envelope(Run(scope, service)).Name.ToString());
+            Assert.Equal("{http://www.w3.org/2003/05/soap-envelope}Envelope", XElement.Parse(Run(scope, service)).Name.ToString());
         }
     }
 
@@ -76,7 +71,7 @@ public class ActivityTests
             scope.Binding = new InArgument<object>(context => "<basicHttpBinding><binding maxReceivedMessageSize='12345'/></basicHttpBinding>");
             scope.Headers = new InArgument<object>(context => XElement.Parse(Headers));
 
-            AssertHeaders(Envelope(Run(scope, service)));
+            AssertHeaders(XElement.Parse(Run(scope, service)));
             Assert.Equal(12345, ((BasicHttpBinding)scope.Body.Endpoint.Binding).MaxReceivedMessageSize);
         }
     }
