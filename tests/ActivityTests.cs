@@ -47,17 +47,23 @@ public class ActivityTests
     }
 
     [Fact]
-    public void SendScopeSendsOverABindingElementOrObject()
+    public void SendScopeSendsOverABindingElementOrObjectWithHeaderObjects()
     {
         using (var service = new LoopbackService())
         {
             var scope = (SendScope)new SendScopeFactory().Create(null);
             scope.Body.Endpoint.AddressUri = new Uri(service.Url);
             scope.Binding = new InArgument<object>(context => XElement.Parse("<customBinding><binding><textMessageEncoding messageVersion='Soap12WSAddressing10'/><httpTransport/></binding></customBinding>"));
-            Assert.Equal(MessageVersion.Soap12WSAddressing10, LibHelper.GetMessageVersion(Run(scope, service)));
+            scope.Headers = new InArgument<object>(context => MessageHeader.CreateHeader("Tenant", "urn:h", "acme"));
+            string body = Run(scope, service);
+            Assert.Equal(MessageVersion.Soap12WSAddressing10, LibHelper.GetMessageVersion(body));
+            Assert.Equal("acme", (string)XElement.Parse(body).Descendants("{urn:h}Tenant").Single());
 
             scope.Binding = new InArgument<object>(context => new CustomBinding(new TextMessageEncodingBindingElement(MessageVersion.Soap12, Encoding.UTF8), new HttpTransportBindingElement()));
-            Assert.Equal("{http://www.w3.org/2003/05/soap-envelope}Envelope", XElement.Parse(Run(scope, service)).Name.ToString());
+            scope.Headers = new InArgument<object>(context => new[] { MessageHeader.CreateHeader("Trace", "urn:h", 7) });
+            XElement envelope = XElement.Parse(Run(scope, service));
+            Assert.Equal("{http://www.w3.org/2003/05/soap-envelope}Envelope", envelope.Name.ToString());
+            Assert.Equal("7", (string)envelope.Descendants("{urn:h}Trace").Single());
         }
     }
 
