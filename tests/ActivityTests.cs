@@ -13,6 +13,8 @@ public class ActivityTests
 {
     const string Headers = "<headers xmlns:h='urn:h'><h:Tenant level='1'>acme</h:Tenant><h:Trace><id>7</id></h:Trace></headers>";
 
+    const string BasicHttpConfiguration = "<basicHttpBinding><binding maxReceivedMessageSize='12345'/></basicHttpBinding>";
+
     static void AssertHeaders(XElement envelope)
     {
         XElement header = envelope.Element(envelope.Name.Namespace + "Header");
@@ -35,7 +37,7 @@ public class ActivityTests
         {
             var scope = (SendScope)new SendScopeFactory().Create(null);
             scope.Body.Endpoint.AddressUri = new Uri(service.Url);
-            scope.Binding = new InArgument<object>(context => "<basicHttpBinding><binding maxReceivedMessageSize='12345'/></basicHttpBinding>");
+            scope.Binding = new InArgument<object>(context => BasicHttpConfiguration);
             scope.Headers = new InArgument<object>(context => Headers);
 
             XElement envelope = XElement.Parse(Run(scope, service));
@@ -74,7 +76,7 @@ public class ActivityTests
         {
             var scope = (BindingScope)new BindingScopeFactory().Create(null);
             scope.Body.Endpoint.AddressUri = new Uri(service.Url);
-            scope.Binding = new InArgument<object>(context => "<basicHttpBinding><binding maxReceivedMessageSize='12345'/></basicHttpBinding>");
+            scope.Binding = new InArgument<object>(context => BasicHttpConfiguration);
             scope.Headers = new InArgument<object>(context => XElement.Parse(Headers));
 
             AssertHeaders(XElement.Parse(Run(scope, service)));
