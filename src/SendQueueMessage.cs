@@ -315,7 +315,7 @@ namespace WelvaLix.Activities.DynamicSend
             else
             {
                 MessageQueue[] localQueues =
-                    MessageQueue.GetPrivateQueuesByMachine(String.IsNullOrEmpty(mname) ? System.Environment.MachineName : mname);
+                    MessageQueue.GetPrivateQueuesByMachine((String.IsNullOrEmpty(mname) || mname == "localhost" || mname == "local") ? System.Environment.MachineName : mname);
                 MessageQueue q = localQueues.FirstOrDefault(q_ => q_.QueueName.ToLower() == qname.ToLower());
                 if (t && !q.Transactional)
                     throw new Exception(String.Format("The queue '{0}' on the machine '{1}' must be transactional", qname, mname));

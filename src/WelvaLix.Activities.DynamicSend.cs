@@ -131,7 +131,7 @@ namespace WelvaLix.Activities.DynamicSend
         public static XElement ToXml(MessageBuffer buffer)
         {
             using (MemoryStream ms = new MemoryStream())
-            using (XmlTextWriter writer = new XmlTextWriter(ms, Encoding.ASCII))
+            using (XmlTextWriter writer = new XmlTextWriter(ms, Encoding.UTF8))
             using (XmlDictionaryWriter tmpWriter = XmlDictionaryWriter.CreateDictionaryWriter(writer))
             {
                 tmpWriter.WriteStartDocument();
@@ -343,7 +343,7 @@ namespace WelvaLix.Activities.DynamicSend
 
             // receive.ServiceContractName should look like {contractnamespace}contractname
             string[] segments = ccName.Split(new char[] { ':' }, 2);
-            return XName.Get(segments.Count() == 2 ? "{" + nss[segments[0]] + "}" + segments[1] : ccName);
+            return XName.Get(segments.Count() == 2 && !ccName.StartsWith("{") ? "{" + nss[segments[0]] + "}" + segments[1] : ccName);
         }
         #endregion
 
@@ -451,13 +451,13 @@ namespace WelvaLix.Activities.DynamicSend
             // This is a limit in bytes, raised so that large WSDL and schema sets fit.
             int maxReceivedMessageSize = 3000000;
             Uri metadataUri = new Uri(url);
-            // An absolute local path such as C:\svc.wsdl also parses as a file URI, so url can be
-            // used directly as a path here.
+            // An absolute local path such as C:\svc.wsdl also parses as a file URI, whose LocalPath
+            // is the path, as it is for a file:/// URL.
             if (metadataUri.Scheme == "file")
             {
-                if (File.Exists(url))
+                if (File.Exists(metadataUri.LocalPath))
                 {
-                    using (var ms = new MemoryStream(File.ReadAllBytes(url)))
+                    using (var ms = new MemoryStream(File.ReadAllBytes(metadataUri.LocalPath)))
                     using (var xr = XmlReader.Create(ms))
                     {
                         metadataSet = MetadataSet.ReadFrom(xr);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.ServiceModel;
 using System.ServiceModel.Activities;
 using System.ServiceModel.Channels;
@@ -13,18 +14,19 @@ public class HelperTests
 {
     static Message NewMessage()
     {
-        return Message.CreateMessage(MessageVersion.Soap11, "urn:act", new XElement("{urn:t}Body", "text").CreateReader());
+        return Message.CreateMessage(MessageVersion.Soap11, "urn:act", new XElement("{urn:t}Body", "caf\u00e9").CreateReader());
     }
 
     [Fact]
     public void MessageHelperWritesAndCopiesMessages()
     {
-        Assert.Contains("<Body xmlns=\"urn:t\">text</Body>", MessageHelper.ToString(NewMessage()));
-        Assert.Equal("text", (string)MessageHelper.ToXml(NewMessage()).Element("{http://schemas.xmlsoap.org/soap/envelope/}Body").Element("{urn:t}Body"));
+        Assert.Contains("<Body xmlns=\"urn:t\">caf\u00e9</Body>", MessageHelper.ToString(NewMessage()));
+        Assert.Equal("caf\u00e9", (string)MessageHelper.ToXml(NewMessage()).Element("{http://schemas.xmlsoap.org/soap/envelope/}Body").Element("{urn:t}Body"));
 
         using (MessageBuffer buffer = NewMessage().CreateBufferedCopy(int.MaxValue))
         {
             XElement first = MessageHelper.ToXml(buffer);
+            Assert.Equal("caf\u00e9", (string)first.Descendants("{urn:t}Body").Single());
             Assert.Equal(first.ToString(), MessageHelper.ToXml(buffer).ToString());
             Assert.Equal("urn:act", MessageHelper.Copy(buffer).Headers.Action);
         }
@@ -67,6 +69,10 @@ public class HelperTests
   <p:Receive ServiceContractName='o:IOther' />
 </x:Array>";
 
+    const string ExpandedXaml = @"<x:Array Type='p:Receive' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' xmlns:p='http://schemas.microsoft.com/netfx/2009/xaml/servicemodel'>
+  <p:Receive ServiceContractName='{}{http://tempuri.org/}IService' />
+</x:Array>";
+
     [Fact]
     public void LibHelperReadsXamlNamespacesAndContractName()
     {
@@ -77,6 +83,7 @@ public class HelperTests
             domain.DoCallBack(ReadXaml);
             Assert.Equal("urn:orders", domain.GetData("o"));
             Assert.Equal("{urn:orders}IOrders", domain.GetData("contract"));
+            Assert.Equal("{http://tempuri.org/}IService", domain.GetData("expanded"));
         }
         finally
         {
@@ -90,6 +97,7 @@ public class HelperTests
         GC.KeepAlive(typeof(Receive).Assembly);
         AppDomain.CurrentDomain.SetData("o", LibHelper.GetNamespaces(Xaml)["o"]);
         AppDomain.CurrentDomain.SetData("contract", LibHelper.GetContractName(Xaml).ToString());
+        AppDomain.CurrentDomain.SetData("expanded", LibHelper.GetContractName(ExpandedXaml).ToString());
     }
 
     [Fact]
@@ -147,6 +155,7 @@ public class HelperTests
         try
         {
             AssertOrdersEndpoint(WsdlHelper.GetWsdlMetadata(path));
+            AssertOrdersEndpoint(WsdlHelper.GetWsdlMetadata(new Uri(path).AbsoluteUri));
         }
         finally
         {

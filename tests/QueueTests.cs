@@ -57,6 +57,8 @@ public class QueueTests
         Assert.Equal(string.Format(@"The queue 'private$\{0}' on the machine '' must be transactional", plain), e.Message);
         e = Assert.Throws<Exception>(() => WorkflowInvoker.Invoke(new CreateQueue { QueueName = @"private$\" + transactional }));
         Assert.Equal(string.Format(@"The queue 'private$\{0}' on the machine '' must be not transactional", transactional), e.Message);
+        e = Assert.Throws<Exception>(() => WorkflowInvoker.Invoke(new CreateQueue { MachineName = "local", QueueName = @"private$\" + plain, IsTransactional = true }));
+        Assert.Equal(string.Format(@"The queue 'private$\{0}' on the machine 'local' must be transactional", plain), e.Message);
     }
 
     static SendQueueMessage NewSend(string queue)
