@@ -97,13 +97,11 @@ namespace WelvaLix.Activities.DynamicSend
                 metadata.AddValidationError("Missing a Send Activity in the scope");
             if (this.Body != null && this.Body.Endpoint == null)
             {
-                System.ServiceModel.Channels.Binding tb = new NetMsmqBinding();
-                Endpoint ep = new Endpoint() 
+                this.Body.Endpoint = new Endpoint() 
                 {
-                    Binding = tb,
+                    Binding = new NetMsmqBinding(),
                     AddressUri = new Uri("net.msmq://localhost/Private/Fake")
                 };
-                this.Body.Endpoint = ep;
             }
             //create arguments
             Collection<RuntimeArgument> arguments = 
@@ -150,9 +148,7 @@ namespace WelvaLix.Activities.DynamicSend
                     metadata.Bind(this.DeadQueueName, dlqname);
                     arguments.Add(dlqname);
                 }
-            else if (DLQ != DeadLetterQueue.Custom)
-                if(this.DeadQueueName == null) { }
-            else
+            else if (this.DeadQueueName != null)
                 metadata.AddValidationError("The name of DeadLetterQueue must be empty");
             metadata.SetArgumentsCollection(arguments);
 
@@ -165,9 +161,7 @@ namespace WelvaLix.Activities.DynamicSend
 
             if (this.Headers != null)
             {
-                SendMessageInspector smi = new SendMessageInspector();
-                smi.MessageHeaders = this.Headers.Get(context);              
-                context.Properties.Add("MessageInspector", smi);
+                context.Properties.Add("MessageInspector", new SendMessageInspector() { MessageHeaders = this.Headers.Get(context) });
             }
 
             string mname = this.MachineName == null ? "localhost" : this.MachineName.Get(context);
@@ -290,22 +284,22 @@ namespace WelvaLix.Activities.DynamicSend
         {
             string mname = MachineName.Get(context);
             string qname = QueueName.Get(context);
-            bool t = Transaction.Current != null || IsTransactional;
+            bool transactional = Transaction.Current != null || IsTransactional;
 
-            string pname = String.Format("{0}\\{1}", 
+            string path = String.Format("{0}\\{1}", 
                 (String.IsNullOrEmpty(mname) || mname == "localhost" || mname == "local")?
                     ".": mname,  
                 qname);
 
-            if (!MessageQueue.Exists(pname))
+            if (!MessageQueue.Exists(path))
             {
-                MessageQueue q = MessageQueue.Create(pname, t);
+                MessageQueue q = MessageQueue.Create(path, transactional);
                 q.Label = String.IsNullOrEmpty(this.Label.Get(context)) ? "" : this.Label.Get(context);
-                string[] ccnames = String.IsNullOrEmpty(this.SetFullPermissionsFor.Get(context)) ? 
+                string[] accounts = String.IsNullOrEmpty(this.SetFullPermissionsFor.Get(context)) ? 
                     new string[] { "Everyone", "ANONYMOUS LOGON" } :
                     this.SetFullPermissionsFor.Get(context).Split(new char[] { ';', ',' });
                 
-                foreach (string s in ccnames)
+                foreach (string s in accounts)
                 {
                     if (String.IsNullOrEmpty(s))
                         continue;
@@ -316,10 +310,10 @@ namespace WelvaLix.Activities.DynamicSend
             {
                 MessageQueue[] localQueues =
                     MessageQueue.GetPrivateQueuesByMachine((String.IsNullOrEmpty(mname) || mname == "localhost" || mname == "local") ? System.Environment.MachineName : mname);
-                MessageQueue q = localQueues.FirstOrDefault(q_ => q_.QueueName.ToLower() == qname.ToLower());
-                if (t && !q.Transactional)
+                MessageQueue q = localQueues.FirstOrDefault(queue => queue.QueueName.ToLower() == qname.ToLower());
+                if (transactional && !q.Transactional)
                     throw new Exception(String.Format("The queue '{0}' on the machine '{1}' must be transactional", qname, mname));
-                if (!t && q.Transactional)
+                if (!transactional && q.Transactional)
                     throw new Exception(String.Format("The queue '{0}' on the machine '{1}' must be not transactional", qname, mname));
             }
         }
