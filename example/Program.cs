@@ -39,7 +39,7 @@ class Program
             {
                 HttpListenerContext context = listener.GetContext();
                 string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                context.Response.StatusCode = 202;
+                context.Response.StatusCode = (int)HttpStatusCode.Accepted;
                 context.Response.Close();
                 return body;
             });

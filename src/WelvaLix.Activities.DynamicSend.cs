@@ -108,7 +108,7 @@ namespace WelvaLix.Activities.DynamicSend
     {
         public static string ToString(Message message)
         {
-            System.IO.StringWriter writer = new System.IO.StringWriter();
+            StringWriter writer = new StringWriter();
             using (MessageBuffer buffer = message.CreateBufferedCopy(int.MaxValue))
             {
                 using (XmlTextWriter xmltext = new XmlTextWriter(writer) { Formatting = Formatting.Indented })
@@ -249,21 +249,21 @@ namespace WelvaLix.Activities.DynamicSend
                     {
                         EnvelopeVersion envelopeVersion = null;
                         if (envelopeNS == "http://schemas.xmlsoap.org/soap/envelope/")
-                            envelopeVersion = System.ServiceModel.EnvelopeVersion.Soap11;
+                            envelopeVersion = EnvelopeVersion.Soap11;
                         else if (envelopeNS == "http://www.w3.org/2003/05/soap-envelope")
-                            envelopeVersion = System.ServiceModel.EnvelopeVersion.Soap12;
+                            envelopeVersion = EnvelopeVersion.Soap12;
                         else if (envelopeNS == "http://schemas.microsoft.com/ws/2005/05/envelope/none")
-                            envelopeVersion = System.ServiceModel.EnvelopeVersion.None;
+                            envelopeVersion = EnvelopeVersion.None;
 
                         if (envelopeVersion != null)
                         {
                             AddressingVersion addressingVersion = null;
                             if (addressingNS == "http://www.w3.org/2005/08/addressing")
-                                addressingVersion = System.ServiceModel.Channels.AddressingVersion.WSAddressing10;
+                                addressingVersion = AddressingVersion.WSAddressing10;
                             else if (addressingNS == "http://schemas.xmlsoap.org/ws/2004/08/addressing")
-                                addressingVersion = System.ServiceModel.Channels.AddressingVersion.WSAddressingAugust2004;
+                                addressingVersion = AddressingVersion.WSAddressingAugust2004;
                             else if (addressingNS == "http://schemas.microsoft.com/ws/2005/05/addressing/none")
-                                addressingVersion = System.ServiceModel.Channels.AddressingVersion.None;
+                                addressingVersion = AddressingVersion.None;
 
                             if (addressingVersion != null)
                             {
@@ -283,7 +283,7 @@ namespace WelvaLix.Activities.DynamicSend
         public static Dictionary<string, string> GetNamespaces(string xaml)
         {
             var nss = new Dictionary<string, string>();
-            using (XmlReader xr = XmlReader.Create(new System.IO.StringReader(xaml)))
+            using (XmlReader xr = XmlReader.Create(new StringReader(xaml)))
             {
                 XamlXmlReader xxr = new XamlXmlReader(xr);
                 while (xxr.Read())
@@ -464,7 +464,7 @@ namespace WelvaLix.Activities.DynamicSend
                     }
                 }
                 else
-                    throw new Exception(string.Format("File doesn't exist"));
+                    throw new Exception("File doesn't exist");
             }
             else
             {
@@ -499,13 +499,13 @@ namespace WelvaLix.Activities.DynamicSend
                     metadataSet = mexClient.GetMetadata(metadataUri, clientMode);
                 }
                 else
-                    throw new Exception(string.Format("Not supported binding for metadata exchange"));
+                    throw new Exception("Not supported binding for metadata exchange");
             }
             if (metadataSet != null)
             {
                 return new WsdlImporter(metadataSet);
             }
-            throw new Exception(string.Format("Cannot read metadaset"));
+            throw new Exception("Cannot read metadaset");
         }
     }
     #endregion

@@ -35,7 +35,7 @@ sealed class LoopbackService : IDisposable
             string body = new StreamReader(context.Request.InputStream).ReadToEnd();
             if (reply == null)
             {
-                context.Response.StatusCode = 202;
+                context.Response.StatusCode = (int)HttpStatusCode.Accepted;
             }
             else
             {

@@ -50,7 +50,7 @@ namespace WelvaLix.Activities.DynamicSend.Converters
                 }
                 else
                 {
-                    Trace.WriteLine(string.Format("Convert: value is null"));
+                    Trace.WriteLine("Convert: value is null");
                 }
             }
             catch (Exception ex)
