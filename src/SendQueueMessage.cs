@@ -285,10 +285,10 @@ namespace WelvaLix.Activities.DynamicSend
             string mname = MachineName.Get(context);
             string qname = QueueName.Get(context);
             bool transactional = Transaction.Current != null || IsTransactional;
+            bool local = String.IsNullOrEmpty(mname) || mname == "localhost" || mname == "local";
 
             string path = String.Format("{0}\\{1}", 
-                (String.IsNullOrEmpty(mname) || mname == "localhost" || mname == "local")?
-                    ".": mname,  
+                local ? "." : mname,
                 qname);
 
             if (!MessageQueue.Exists(path))
@@ -309,7 +309,7 @@ namespace WelvaLix.Activities.DynamicSend
             else
             {
                 MessageQueue[] localQueues =
-                    MessageQueue.GetPrivateQueuesByMachine((String.IsNullOrEmpty(mname) || mname == "localhost" || mname == "local") ? System.Environment.MachineName : mname);
+                    MessageQueue.GetPrivateQueuesByMachine(local ? System.Environment.MachineName : mname);
                 MessageQueue q = localQueues.FirstOrDefault(queue => queue.QueueName.ToLower() == qname.ToLower());
                 if (transactional && !q.Transactional)
                     throw new Exception(String.Format("The queue '{0}' on the machine '{1}' must be transactional", qname, mname));
